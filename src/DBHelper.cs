@@ -69,6 +69,7 @@ namespace AldaLix
         private StoreTypeEnum m_StoreType = StoreTypeEnum.SQLServerCE;
         private string m_ConnectionString = "";
         private string m_StoreLocation = "";
+        private string m_StoreFilename = "";
         
         /// <summary>
         /// Both versions stay at -1 until they are loaded. UpgradeDatabase treats a current version
@@ -922,7 +923,7 @@ namespace AldaLix
 
             int storeType = Convert.ToInt32(NodeIterator.Current.GetAttribute("StoreType", ""));
             m_RequiredVersion = Convert.ToInt32(NodeIterator.Current.GetAttribute("Version", ""));
-            m_StoreLocation = NodeIterator.Current.GetAttribute("StoreFilename", "");
+            m_StoreFilename = NodeIterator.Current.GetAttribute("StoreFilename", "");
             MaxSQLCEDatabaseFileSize = Convert.ToInt32(NodeIterator.Current.GetAttribute("MaxSize", ""));
 
             // Config values are one higher than the enum values: 1 means CE and 2 means Server.
@@ -942,7 +943,8 @@ namespace AldaLix
         }
 
         /// <summary>
-        /// Builds the connection string and overwrites m_StoreLocation with the resolved file path.
+        /// Builds the connection string and sets m_StoreLocation to the resolved file path, the same
+        /// on every call.
         /// For example, "C:\Data\" and "app.sdf" give "C:\Data\app.sdf". Because the two are joined
         /// directly, DataStoragePath needs its trailing separator.
         /// </summary>
@@ -971,12 +973,12 @@ namespace AldaLix
                     case StoreTypeEnum.SQLServerCE:
                     case StoreTypeEnum.SQLServer:
                         m_ConnectionString = String.Format("Data Source=\"{0}{1}\";max database size={2};{3}",
-                                                            m_DataStoragePath, m_StoreLocation, m_MaxSQLCEDatabaseFileSize,
+                                                            m_DataStoragePath, m_StoreFilename, m_MaxSQLCEDatabaseFileSize,
                                                             (m_Password.Length > 0) ? "password=\"" + m_Password + "\";" : "");
                         break;
                 }
 
-                m_StoreLocation = m_DataStoragePath + m_StoreLocation;
+                m_StoreLocation = m_DataStoragePath + m_StoreFilename;
             }
         }
 

@@ -204,6 +204,23 @@ namespace AldaLix.Tests
         }
 
         [Fact]
+        public void ChangePasswordKeepsTheRows()
+        {
+            DBHelper db = Created("old");
+            Insert(db, 1, "Ann");
+            Assert.True(db.ChangePassword("new"));
+            db.CloseDataStore();
+
+            Assert.Equal(SchemaResult.GeneralException, new DBHelper(m_Folder, Config(1), "old").CheckSchema());
+            DBHelper reopened = new DBHelper(m_Folder, Config(1), "new");
+            Assert.Equal(SchemaResult.SchemaFine, reopened.CheckSchema());
+            reopened.ConnectToDataStore();
+            reopened.QueryDataStore(QueryTypeEnum.Selection, "items", false);
+            Assert.True(reopened.ReadFirst());
+            Assert.Equal("Ann", reopened.GetString(1));
+        }
+
+        [Fact]
         public void WeekdaysAreTheEngines()
         {
             DBHelper db = Created();
