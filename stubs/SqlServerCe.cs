@@ -125,7 +125,7 @@ namespace System.Data.SqlServerCe
         /// </summary>
         public void Add(string parameterName, object value)
         {
-            m_Parameters.AddWithValue(parameterName.StartsWith("@") ? parameterName : "@" + parameterName, value);
+            m_Parameters.AddWithValue(parameterName, value);
         }
     }
 
