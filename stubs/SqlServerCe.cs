@@ -311,7 +311,7 @@ namespace System.Data.SqlServerCe
                 throw new IOException("The database file already exists: " + builder.DataSource);
             }
             // SQLite writes nothing to the file until something changes it.
-            Run(builder, "VACUUM");
+            Vacuum(builder, null);
         }
 
         /// <summary>
@@ -327,10 +327,13 @@ namespace System.Data.SqlServerCe
                 File.Copy(builder.DataSource, target.DataSource);
                 builder.DataSource = target.DataSource;
             }
-            Run(builder, "VACUUM", target.Password);
+            Vacuum(builder, target.Password);
         }
 
-        private static void Run(SqliteConnectionStringBuilder builder, string sql, string newPassword = null)
+        /// <summary>
+        /// Rekeys to newPassword first, unless it is null.
+        /// </summary>
+        private static void Vacuum(SqliteConnectionStringBuilder builder, string newPassword)
         {
             SqlCeConnection connection = new SqlCeConnection(builder);
             try
@@ -340,7 +343,7 @@ namespace System.Data.SqlServerCe
                 {
                     SqliteException.ThrowExceptionForRC(SQLitePCL.raw.sqlite3_rekey(connection.m_Connection.Handle, Encoding.UTF8.GetBytes(newPassword)), connection.m_Connection.Handle);
                 }
-                using (SqliteCommand cmd = new SqliteCommand(sql, connection.m_Connection))
+                using (SqliteCommand cmd = new SqliteCommand("VACUUM", connection.m_Connection))
                 {
                     cmd.ExecuteNonQuery();
                 }
