@@ -174,8 +174,8 @@ namespace AldaLix
        
         /// <summary>
         /// Re-encrypts the database file under a new password by compacting it. Returns false on
-        /// any failure. After a failure m_Password and the connection string already hold the new
-        /// password.
+        /// any failure. m_Password and the connection string take the new password only once the
+        /// file has been rewritten.
         /// </summary>
         public bool ChangePassword(string NewPassword)
         {
@@ -187,15 +187,16 @@ namespace AldaLix
 
                 // The engine is built while the connection string still carries the old password,
                 // so it can open the existing file.
-                SqlCeEngine engine = new SqlCeEngine(m_ConnectionString);
+                using (SqlCeEngine engine = new SqlCeEngine(m_ConnectionString))
+                {
+                    // An empty Data Source compacts in place, writing the file again under the
+                    // destination string's password; an existing destination file is refused.
+                    engine.Compact(String.Format("Data Source=;{0}", (NewPassword.Length > 0) ? "password=\"" + NewPassword + "\";" : ""));
+                }
                 
                 // change the password + connection string
                 m_Password = NewPassword;
                 SetConnectionString();
-
-                // Compact writes the file again using the destination string, and that string now
-                // carries the new password.
-                engine.Compact(m_ConnectionString);
 
                 ConnectToDataStore();
                 return true;
@@ -999,13 +1000,17 @@ namespace AldaLix
         {
             if (m_StoreType == StoreTypeEnum.SQLServerCE)
             {                
-                SqlCeCommand cmd = new SqlCeCommand("SELECT DATEPART(weekday, @p1) AS DW", m_SQLCEConnection);
-                cmd.CommandType = System.Data.CommandType.Text;
-                cmd.Parameters.Add("p1", Day);
+                using (SqlCeCommand cmd = new SqlCeCommand("SELECT DATEPART(weekday, @p1) AS DW", m_SQLCEConnection))
+                {
+                    cmd.CommandType = System.Data.CommandType.Text;
+                    cmd.Parameters.Add("p1", Day);
 
-                SqlCeResultSet reader = cmd.ExecuteResultSet(ResultSetOptions.Scrollable);
-                reader.ReadFirst();
-                return reader.GetInt32(0);
+                    using (SqlCeResultSet reader = cmd.ExecuteResultSet(ResultSetOptions.Scrollable))
+                    {
+                        reader.ReadFirst();
+                        return reader.GetInt32(0);
+                    }
+                }
             }
             else
             {

@@ -66,8 +66,8 @@ namespace System.Data.SqlServerCe
         }
 
         /// <summary>
-        /// Reads "Data Source" and "password" from a SQL Server Compact connection string;
-        /// "max database size" is accepted and not enforced.
+        /// Reads "Data Source" (empty when left out or empty) and "password" from a SQL Server
+        /// Compact connection string; "max database size" is accepted and not enforced.
         /// </summary>
         internal static SqliteConnectionStringBuilder ToSqlite(string connectionString, SqliteOpenMode mode)
         {
@@ -75,7 +75,10 @@ namespace System.Data.SqlServerCe
             ce.ConnectionString = connectionString;
 
             SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
-            builder.DataSource = (string)ce["Data Source"];
+            if (ce.ContainsKey("Data Source"))
+            {
+                builder.DataSource = (string)ce["Data Source"];
+            }
             builder.Mode = mode;
             builder.Pooling = false;
             if (ce.ContainsKey("password"))
@@ -187,7 +190,7 @@ namespace System.Data.SqlServerCe
     /// <summary>
     /// Scrollable: every row is read when the command runs.
     /// </summary>
-    public class SqlCeResultSet
+    public class SqlCeResultSet : IDisposable
     {
         private string[] m_Names;
         private List<object[]> m_Rows = new List<object[]>();
@@ -289,6 +292,11 @@ namespace System.Data.SqlServerCe
         {
             m_Rows.Clear();
         }
+
+        public void Dispose()
+        {
+            Close();
+        }
     }
 
     public class SqlCeEngine : IDisposable
@@ -316,13 +324,13 @@ namespace System.Data.SqlServerCe
 
         /// <summary>
         /// Writes the database again under the destination's password and compacts it, in place
-        /// when the destination is the same file.
+        /// when the destination's Data Source is empty; an existing destination file is refused.
         /// </summary>
         public void Compact(string destination)
         {
             SqliteConnectionStringBuilder builder = SqlCeConnection.ToSqlite(m_ConnectionString, SqliteOpenMode.ReadWrite);
             SqliteConnectionStringBuilder target = SqlCeConnection.ToSqlite(destination, SqliteOpenMode.ReadWrite);
-            if (Path.GetFullPath(builder.DataSource) != Path.GetFullPath(target.DataSource))
+            if (0 < target.DataSource.Length)
             {
                 File.Copy(builder.DataSource, target.DataSource);
                 builder.DataSource = target.DataSource;

@@ -206,7 +206,11 @@ namespace AldaLix.Tests
         [Fact]
         public void ChangePasswordKeepsTheRows()
         {
-            DBHelper db = Created("old");
+            DBHelper db = new DBHelper(m_Folder, Config(1), "old");
+            Assert.False(db.ChangePassword("new"));
+            Assert.Equal(SchemaResult.SchemaFine, db.CreateDatabase());
+            Assert.Equal(SchemaResult.SchemaFine, new DBHelper(m_Folder, Config(1), "old").CheckSchema());
+            db.ConnectToDataStore();
             Insert(db, 1, "Ann");
             Assert.True(db.ChangePassword("new"));
             db.CloseDataStore();
