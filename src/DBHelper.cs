@@ -459,11 +459,8 @@ namespace AldaLix
                 }
 
                 // cache the days of the week
-                DateTime a = new DateTime(2008, 1, 5, 0, 0, 0);
-                m_SaturdayDayofWeek = DayOfWeek(a);
-
-                DateTime s = new DateTime(2008, 1, 6, 0, 0, 0);
-                m_SundayDayofWeek = DayOfWeek(s);
+                m_SaturdayDayofWeek = DayOfWeek(new DateTime(2008, 1, 5, 0, 0, 0));
+                m_SundayDayofWeek = DayOfWeek(new DateTime(2008, 1, 6, 0, 0, 0));
             }
             else
             {
