@@ -736,8 +736,7 @@ namespace AldaLix
         {
             if (m_StoreType == StoreTypeEnum.SQLServerCE)
             {
-                object tmp = m_SQLCEResultSet.GetValue(ordinal);
-                if (tmp == DBNull.Value)
+                if (m_SQLCEResultSet.GetValue(ordinal) == DBNull.Value)
                 {
                     return null;
                 }
@@ -756,8 +755,7 @@ namespace AldaLix
         {
             if (m_StoreType == StoreTypeEnum.SQLServerCE)
             {
-                object tmp = m_SQLCEResultSet.GetValue(ordinal);
-                if (tmp == DBNull.Value)
+                if (m_SQLCEResultSet.GetValue(ordinal) == DBNull.Value)
                 {
                     return null;
                 }
@@ -810,8 +808,7 @@ namespace AldaLix
         {
             if (m_StoreType == StoreTypeEnum.SQLServerCE)
             {
-                object tmp = m_SQLCEResultSet.GetValue(ordinal);
-                if (tmp == DBNull.Value)
+                if (m_SQLCEResultSet.GetValue(ordinal) == DBNull.Value)
                 {
                     return null;
                 }
@@ -830,8 +827,7 @@ namespace AldaLix
         {
             if (m_StoreType == StoreTypeEnum.SQLServerCE)
             {
-                object tmp = m_SQLCEResultSet.GetValue(ordinal);
-                if (tmp == DBNull.Value)
+                if (m_SQLCEResultSet.GetValue(ordinal) == DBNull.Value)
                 {
                     return null;
                 }
@@ -854,8 +850,7 @@ namespace AldaLix
         {
             if (m_StoreType == StoreTypeEnum.SQLServerCE)
             {
-                Object tmp = m_SQLCEResultSet.GetValue(ordinal);
-                if(tmp == DBNull.Value)
+                if(m_SQLCEResultSet.GetValue(ordinal) == DBNull.Value)
                 {
                     return "";
                 }
